@@ -1,0 +1,11 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace DORTELOR.NET.Logging.Interface
+{
+    /// <summary>
+    /// Cdecl; returns whether info entries are written for this handle.
+    /// </summary>
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate bool IsInfoFn(IntPtr handle);
+}

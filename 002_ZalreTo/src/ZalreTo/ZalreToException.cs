@@ -1,0 +1,28 @@
+using System;
+
+namespace ZalreTo;
+
+public class ZalreToException : Exception
+{
+	public ZalreToException()
+	{
+		ErrorCode = ZalreToErrorCodes.Undefined;
+	}
+
+	public ZalreToException(ZalreToErrorCodes errorCode)
+	{
+		ErrorCode = errorCode;
+	}
+
+	public ZalreToException(ZalreToErrorCodes errorCode, string message) : base(message)
+	{
+		ErrorCode = errorCode;
+	}
+
+	public ZalreToException(ZalreToErrorCodes errorCode, string message, Exception innerException) : base(message, innerException)
+	{
+		ErrorCode = errorCode;
+	}
+
+	public ZalreToErrorCodes ErrorCode { get; private set; }
+}
