@@ -161,8 +161,9 @@ namespace DORTELOR.NET.Logging.Extensions
         private static string RenderMessageWithException(string caller, Exception ex, string message, params object[] args)
         {
             var messageFormatBuilder = new StringBuilder();
-            // The exception text follows the rendered message with no separator in between.
+            // The exception text starts on the line after the rendered message.
             messageFormatBuilder.Append(RenderMessageParams(caller, message, args));
+            messageFormatBuilder.AppendLine();
 
             messageFormatBuilder.Append(ex.GetType().FullName);
             messageFormatBuilder.Append(' ');
