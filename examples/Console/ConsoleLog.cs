@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using DORTELOR.NET.Interop;
 using DORTELOR.NET.Logging.Interface;
 
 namespace Security.Example;
@@ -20,7 +21,7 @@ internal sealed class ConsoleLog : DORTELOR_LogInterface
         CreateLogger = (IntPtr name, out IntPtr handle) =>
         {
             handle = ++_lastHandle;
-            Console.WriteLine($"[logger {handle} created for {Marshal.PtrToStringUni(name)}]");
+            Console.WriteLine($"[logger {handle} created for {WideString.PtrToString(name)}]");
             return true;
         };
         DestroyLogger = handle => Console.WriteLine($"[logger {handle} destroyed]");

@@ -11,7 +11,7 @@ internal static class DirectoryUtils
 {
 	internal static string GetAssemblyDirectory(Assembly assembly)
 	{
-		var uri = new UriBuilder(assembly.Location);
+		var uri = new UriBuilder(new Uri(assembly.Location));
 		var path = Path.GetDirectoryName(Uri.UnescapeDataString(uri.Path));
 
 		return path + "\\";
@@ -44,13 +44,14 @@ internal static class DirectoryUtils
 
 	private static string RemoveAccent(string txt)
 	{
+		Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 		byte[] bytes = Encoding.GetEncoding("Cyrillic").GetBytes(txt);
 		return Encoding.ASCII.GetString(bytes);
 	}
 
 	internal static string GetExecutePath(Assembly assembly)
 	{
-		var uri = new UriBuilder(assembly.Location);
+		var uri = new UriBuilder(new Uri(assembly.Location));
 		return Uri.UnescapeDataString(uri.Path);
 	}
 
