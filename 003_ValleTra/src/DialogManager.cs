@@ -95,10 +95,10 @@ namespace ValleTra
             return cd.ShowAsync();
         }
         /// <summary>
-        /// The updater is returned only after ShowAsync completes, so it exists only once the
-        /// dialog has closed.
+        /// The updater is returned while the dialog stays open, as with the infinite progress
+        /// dialog, so the caller can advance the bar until HideProgressDialog.
         /// </summary>
-        public virtual async Task<UpdateProgress> ShowProgressDialogAsync(string title, double minVal, double maxVal, object icon, string message, Action onLoaded = null)
+        public virtual Task<UpdateProgress> ShowProgressDialogAsync(string title, double minVal, double maxVal, object icon, string message, Action onLoaded = null)
         {
             _openingCustomDialog = false;
             HideCurrentContentDialog();
@@ -107,8 +107,8 @@ namespace ValleTra
             if (onLoaded != null)
                 cd.Loaded += (s, e) => onLoaded();
             IsDialogOpen = true;
-            await cd.ShowAsync();
-            return v => cd.UpdateProgress(v);
+            _ = cd.ShowAsync();
+            return Task.FromResult<UpdateProgress>(v => cd.UpdateProgress(v));
         }
 
         public virtual void HideProgressDialog()
@@ -288,8 +288,7 @@ namespace ValleTra
             _openingCustomDialog = false;
             HideCurrentContentDialog();
             var cd = CreateDialog();
-            // inputName is passed for two of the view's parameters.
-            var view = new SimpleInputDialog(cd, inputName, inputName, inputPlaceholder, confirmButtonText,
+            var view = new SimpleInputDialog(cd, title, inputName, inputPlaceholder, confirmButtonText,
                 declineButtonText, onInputTextChanged, message.ToStyleableStringArray());
             cd.Content = view;
             IsDialogOpen = true;

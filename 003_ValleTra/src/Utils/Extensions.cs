@@ -35,7 +35,7 @@ namespace ValleTra.Utils
                 result[i] = new StyleableString(
                     item.Text, 
                     FontWeight.FromOpenTypeWeight((int)(item.Weight ?? Abstractions.StyleableString.FontWeight.Normal)),
-                    new TextDecorationCollection(item.TextDecorations?.Select(x => new TextDecoration { Location = x }) ?? Array.Empty<TextDecoration>())
+                    new TextDecorationCollection(item.TextDecorations?.Select(x => new TextDecoration { Location = (TextDecorationLocation)x }) ?? Array.Empty<TextDecoration>())
                     );
             }
             return result;
