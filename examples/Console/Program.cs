@@ -10,6 +10,7 @@ return args.FirstOrDefault() switch
     "log" when args.Length >= 3 => Log(args[1], args[2], args.Skip(3).ToArray()),
     "strings" when args.Length == 2 => Strings(args[1]),
     "upgrade" when args.Length == 2 => await Upgrade(args[1]),
+    "card" when args.Length >= 2 => CardCommands.Run(args[1..]),
     _ => Usage(),
 };
 
@@ -20,7 +21,7 @@ static int Usage()
           log <Debug|Info|Warning|Error|Fatal> <template> [args...]   log through the host table
           strings <text>                                              UTF-8 and wide buffers of text
           upgrade <server url>                                        check, download and install an update
-        """);
+        """ + CardCommands.Usage);
     return 2;
 }
 

@@ -454,8 +454,8 @@ namespace DalneVo.SecureStoreCsp
         }
 
         /// <summary>
-        /// Writes a DER certificate onto the key of the given spec. Returns 0 when the first write
-        /// succeeds.
+        /// Writes a DER certificate onto the key of the given spec. Returns 0 when the write, or
+        /// its retry after the issuer ICF is stored, succeeds.
         /// </summary>
         public int ImportCert(string containerName, byte[] certDer, KeySpec keySpec, byte[] issuerIcf = null)
         {
@@ -528,9 +528,8 @@ namespace DalneVo.SecureStoreCsp
                                 lastError = Marshal.GetLastWin32Error();
                                 throw new System.ComponentModel.Win32Exception(lastError);
                             }
-                            // On this path the method returns the error code captured from the
-                            // failed first write, not 0.
-                            return lastError;
+                            // The retry succeeded, so the import did too.
+                            return 0;
                         }
                         finally
                         {

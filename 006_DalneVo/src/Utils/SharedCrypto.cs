@@ -27,11 +27,15 @@ namespace DalneVo.Utils
                 string publicKeyOid = certWithPrivKey.PublicKey.Oid.Value;
 
                 string algorithm = "";
-                // Only the RSA key OID passes here; any other algorithm throws before a provider
-                // is opened.
+                // RSA and EC (P-384 ECDSA) key OIDs pass here; any other algorithm throws before
+                // a provider is opened.
                 if (publicKeyOid == "1.2.840.113549.1.1.1")
                 {
                     algorithm = "RSA";
+                }
+                else if (publicKeyOid == "1.2.840.10045.2.1")
+                {
+                    algorithm = "ECDSA_P384";
                 }
                 else
                 {

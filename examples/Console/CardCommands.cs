@@ -1,0 +1,82 @@
+using System.Security.Cryptography.X509Certificates;
+using DalneVo;
+
+namespace Security.Example;
+
+/// <summary>
+/// `card [--minidriver] <command> [args]`: the DalneVo jobs on the card in DALNEVO_CARD, through
+/// ISCardCryptoFactory (or MinidriverCrypto with --minidriver).
+/// </summary>
+internal static class CardCommands
+{
+    public const string Usage = """
+          card [--minidriver] <command> [args]                        smart-card jobs on the card in DALNEVO_CARD:
+              select | number | providers | containers | certs
+              request-import <container> <spec> <text> | request-export <container> <spec>
+              cert-import <container> <spec> <cert.der> [issuer.icf]
+              proof <container> <spec> [raw|encoded]
+        """;
+
+    public static int Run(string[] args)
+    {
+        ISCardCrypto card;
+        try
+        {
+            card = ISCardCryptoFactory.GetInstance(ProviderType.PROV_RSA_FULL);
+        }
+        catch (Exception e)
+        {
+            Console.WriteLine($"{e.GetType().Name}: {e.Message}");
+            return 1;
+        }
+        string Arg(int i) => i < args.Length ? args[i] : throw new ArgumentException("missing argument, see usage");
+        KeySpec Spec(int i) => Enum.Parse<KeySpec>(Arg(i), ignoreCase: true);
+        try
+        {
+            switch (Arg(0))
+            {
+                case "select":
+                    Console.WriteLine($"{card.GetType().Name} over {card.ProviderName}");
+                    break;
+                case "number":
+                    Console.WriteLine($"card {card.GetCardNumber()} in reader {card.ReaderName}");
+                    break;
+                case "providers":
+                    foreach (var (name, type) in card.GetAllProviders() ?? new Dictionary<string, int>())
+                        Console.WriteLine($"{name} ({type})");
+                    break;
+                case "containers":
+                    foreach (var name in card.GetKeyContainers() ?? new List<string>())
+                        Console.WriteLine(name);
+                    break;
+                case "certs":
+                    foreach (var cert in card.GetCertificatesWithoutPrivateKey() ?? new X509Certificate2Collection())
+                        Console.WriteLine($"{cert.Subject} ({cert.Thumbprint})");
+                    break;
+                case "request-import":
+                    Console.WriteLine($"stored: {card.ImportRequest(Arg(3), Arg(1), Spec(2))}");
+                    break;
+                case "request-export":
+                    var request = card.ExportRequest(Arg(1), Spec(2));
+                    Console.WriteLine(request == null ? "(no request)" : Convert.ToHexString(request));
+                    break;
+                case "cert-import":
+                    var icf = args.Length > 4 ? File.ReadAllBytes(args[4]) : null;
+                    Console.WriteLine($"result: {card.ImportCert(Arg(1), File.ReadAllBytes(Arg(3)), Spec(2), icf)}");
+                    break;
+                case "proof":
+                    Console.WriteLine(Convert.ToHexString(card.GetCardInfoQSCD(args.Length > 3 && args[3] == "encoded", Arg(1), Spec(2))));
+                    break;
+                default:
+                    Console.Error.WriteLine(Usage);
+                    return 2;
+            }
+            return 0;
+        }
+        catch (Exception e)
+        {
+            Console.WriteLine($"{e.GetType().Name}: {e.Message}");
+            return 1;
+        }
+    }
+}
