@@ -1,5 +1,7 @@
 using System.Security.Cryptography.X509Certificates;
 using DalneVo;
+using DalneVo.Minidriver;
+using DalneVo.WinSmartCard;
 
 namespace Security.Example;
 
@@ -15,14 +17,21 @@ internal static class CardCommands
               request-import <container> <spec> <text> | request-export <container> <spec>
               cert-import <container> <spec> <cert.der> [issuer.icf]
               proof <container> <spec> [raw|encoded]
+              container-certs <container> | readers
+              default-key-type <Rsa|Ecc>                              (with --minidriver)
         """;
 
     public static int Run(string[] args)
     {
+        if (args[0] == "readers")
+            return Readers();
+        var minidriver = args[0] == "--minidriver";
+        if (minidriver)
+            args = args[1..];
         ISCardCrypto card;
         try
         {
-            card = ISCardCryptoFactory.GetInstance(ProviderType.PROV_RSA_FULL);
+            card = minidriver ? new MinidriverCrypto() : ISCardCryptoFactory.GetInstance(ProviderType.PROV_RSA_FULL);
         }
         catch (Exception e)
         {
@@ -67,10 +76,43 @@ internal static class CardCommands
                 case "proof":
                     Console.WriteLine(Convert.ToHexString(card.GetCardInfoQSCD(args.Length > 3 && args[3] == "encoded", Arg(1), Spec(2))));
                     break;
+                case "container-certs":
+                    foreach (var cert in card.GetKeyContainersCertificates(Arg(1)) ?? new List<X509Certificate2>())
+                        Console.WriteLine($"{cert.Subject} ({cert.Thumbprint})");
+                    break;
+                case "default-key-type" when card is MinidriverCrypto md:
+                    Console.WriteLine($"set: {md.SetDefaultSignatureKeyType(Enum.Parse<DefaultSignatureKeyType>(Arg(1), ignoreCase: true))}");
+                    break;
                 default:
                     Console.Error.WriteLine(Usage);
                     return 2;
             }
+            return 0;
+        }
+        catch (Exception e)
+        {
+            Console.WriteLine($"{e.GetType().Name}: {e.Message}");
+            return 1;
+        }
+    }
+
+    /// <summary>
+    /// The WinSCard jobs: readers, the card present in each with its ATR and card names, and the
+    /// reader the select-card dialog chooses.
+    /// </summary>
+    private static int Readers()
+    {
+        try
+        {
+            using var scard = WinSCard.Create();
+            foreach (var reader in scard.ListReaders() ?? Array.Empty<string>())
+            {
+                var present = scard.GetCardPresentState(reader, out var atr);
+                Console.WriteLine($"{reader}: card present {present}, ATR {Convert.ToHexString(atr)}");
+                foreach (var name in scard.ListCards(atr) ?? Array.Empty<string>())
+                    Console.WriteLine($"  card: {name}");
+            }
+            Console.WriteLine($"dialog chose: {scard.SelectCardReaderUsingDialog() ?? "(cancelled)"}");
             return 0;
         }
         catch (Exception e)

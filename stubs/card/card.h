@@ -14,6 +14,9 @@
 #include <string.h>
 #include <sys/stat.h>
 
+/* The name the card database gives cards of this ATR. */
+#define CARD_NAME "DORTELOR SecureStore Virtual Card"
+
 static inline const char *card_folder(void) { return getenv("DALNEVO_CARD"); }
 
 /* Path of a file on the card; container NULL for the card's own files. */
@@ -126,6 +129,17 @@ static inline int card_in_reader(const char *name, const char **container)
     *container = end ? end + 1 : "";
     card_text("reader", reader, sizeof reader);
     return strlen(reader) == n && strncmp(reader, name + 4, n) == 0;
+}
+
+/* Whether a card file holds a value for the container, in any key spec. */
+static inline int card_has_any(const char *container, const char *kind)
+{
+    char file[32];
+    for (int spec = 0; spec <= 2; spec++) {
+        snprintf(file, sizeof file, "%d.%s", spec, kind);
+        if (card_has(container, file)) return 1;
+    }
+    return 0;
 }
 
 #endif

@@ -472,8 +472,10 @@ namespace DalneVo.Minidriver
 			}
 			catch (Exception e)
 			{
-				// Exceptions other than SecurityStatusException are wrapped by their HResult, so a
-				// Win32Exception thrown above is wrapped again here.
+				// A Win32Exception thrown above keeps the driver's error code; other exceptions
+				// are wrapped by their HResult.
+				if (e is Win32Exception)
+					throw;
 				throw new Win32Exception(e.HResult);
 			}
 		}
