@@ -89,6 +89,6 @@ public class UpgradeTests
         Assert.True(v == new AppVersion(1, 2, 10, 4));
         Assert.True(new AppVersion("1.2.9.9") < v);
         Assert.True(new AppVersion("1.3.0.0") > v);
-        Assert.False(v < v);
+        Assert.False(v < new AppVersion("1.2.10.4"));
     }
 }
