@@ -5,19 +5,15 @@ using DORTELOR.NET.Logging.Interface;
 namespace Security.Example;
 
 /// <summary>
-/// The host's part: a DORTELOR_LogInterface table whose functions write to the console. Levels
-/// below the minimum are reported as off.
+/// The host's part: a DORTELOR_LogInterface table whose functions write to the console, with
+/// every level on.
 /// </summary>
 internal sealed class ConsoleLog : DORTELOR_LogInterface
 {
     private static nint _lastHandle = 1;
 
-    public ConsoleLog(string minimumLevel = "Debug")
+    public ConsoleLog()
     {
-        var min = Array.IndexOf(Levels, minimumLevel);
-        if (min < 0) throw new ArgumentException($"Unknown level '{minimumLevel}', use one of {string.Join(", ", Levels)}");
-        bool On(string level) => Array.IndexOf(Levels, level) >= min;
-
         CreateLogger = (IntPtr name, out IntPtr handle) =>
         {
             handle = ++_lastHandle;
@@ -25,21 +21,19 @@ internal sealed class ConsoleLog : DORTELOR_LogInterface
             return true;
         };
         DestroyLogger = handle => Console.WriteLine($"[logger {handle} destroyed]");
-        IsDebug = _ => On("Debug");
-        IsInfo = _ => On("Info");
-        IsWarning = _ => On("Warning");
-        IsError = _ => On("Error");
-        IsFatal = _ => On("Fatal");
-        Debug = (handle, message) => Write("Debug", handle, message);
-        Info = (handle, message) => Write("Info", handle, message);
-        Warning = (handle, message) => Write("Warning", handle, message);
-        Error = (handle, message) => Write("Error", handle, message);
-        Fatal = (handle, message) => Write("Fatal", handle, message);
+        IsDebug = _ => true;
+        IsInfo = _ => true;
+        IsWarning = _ => true;
+        IsError = _ => true;
+        IsFatal = _ => true;
+        Debug = (handle, message) => Write("Debug", message);
+        Info = (handle, message) => Write("Info", message);
+        Warning = (handle, message) => Write("Warning", message);
+        Error = (handle, message) => Write("Error", message);
+        Fatal = (handle, message) => Write("Fatal", message);
     }
 
-    public static readonly string[] Levels = { "Debug", "Info", "Warning", "Error", "Fatal" };
-
-    private static void Write(string level, IntPtr handle, IntPtr message) =>
+    private static void Write(string level, IntPtr message) =>
         Console.WriteLine($"[{level}] {Marshal.PtrToStringUni(message)}");
 
     public CreateLoggerFn CreateLogger { get; }

@@ -85,7 +85,6 @@ BOOL CryptGetProvParam(uintptr_t hProv, DWORD param, unsigned char *data, DWORD 
     BOOL ok = put(data, len, names[p->enumIndex], strlen(names[p->enumIndex]) + 1);
     if (ok && data) p->enumIndex++;
     card_free_list(names, count);
-    if (!ok) errno = ERROR_MORE_DATA;
     return ok;
 }
 
@@ -138,7 +137,6 @@ BOOL CryptGetKeyParam(uintptr_t hKey, DWORD param, unsigned char *data, DWORD *l
     if (!value) return fail(NTE_NOT_FOUND);
     BOOL ok = put(data, len, value, n);
     free(value);
-    if (!ok) errno = ERROR_MORE_DATA;
     return ok;
 }
 
