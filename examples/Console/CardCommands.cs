@@ -59,8 +59,7 @@ internal static class CardCommands
                         Console.WriteLine(name);
                     break;
                 case "certs":
-                    foreach (var cert in card.GetCertificatesWithoutPrivateKey() ?? new X509Certificate2Collection())
-                        Console.WriteLine($"{cert.Subject} ({cert.Thumbprint})");
+                    Print(card.GetCertificatesWithoutPrivateKey());
                     break;
                 case "request-import":
                     Console.WriteLine($"stored: {card.ImportRequest(Arg(3), Arg(1), Spec(2))}");
@@ -77,8 +76,7 @@ internal static class CardCommands
                     Console.WriteLine(Convert.ToHexString(card.GetCardInfoQSCD(args.Length > 3 && args[3] == "encoded", Arg(1), Spec(2))));
                     break;
                 case "container-certs":
-                    foreach (var cert in card.GetKeyContainersCertificates(Arg(1)) ?? new List<X509Certificate2>())
-                        Console.WriteLine($"{cert.Subject} ({cert.Thumbprint})");
+                    Print(card.GetKeyContainersCertificates(Arg(1)));
                     break;
                 case "default-key-type" when card is MinidriverCrypto md:
                     Console.WriteLine($"set: {md.SetDefaultSignatureKeyType(Enum.Parse<DefaultSignatureKeyType>(Arg(1), ignoreCase: true))}");
@@ -94,6 +92,12 @@ internal static class CardCommands
             Console.WriteLine($"{e.GetType().Name}: {e.Message}");
             return 1;
         }
+    }
+
+    private static void Print(IEnumerable<X509Certificate2> certificates)
+    {
+        foreach (var cert in certificates ?? Array.Empty<X509Certificate2>())
+            Console.WriteLine($"{cert.Subject} ({cert.Thumbprint})");
     }
 
     /// <summary>

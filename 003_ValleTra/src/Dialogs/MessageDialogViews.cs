@@ -60,8 +60,7 @@ namespace ValleTra.Dialogs
             : base(dialog, title, message)
         {
             var box = new PasswordBox { ToolTip = passwordBoxPlaceholder };
-            AddContent(new Label { Content = passwordBoxHeader, Target = box, Padding = new Thickness(0, 4, 0, 4) });
-            AddContent(box);
+            AddField(passwordBoxHeader, box);
             AddButton(confirmButtonText, () => Password = box.Password, isDefault: true);
             AddButton(declineButtonText, () => Password = null);
         }
@@ -78,13 +77,13 @@ namespace ValleTra.Dialogs
             : base(dialog, title, message)
         {
             var box = new TextBox { ToolTip = inputPlaceholder };
-            AddContent(new Label { Content = inputName, Target = box, Padding = new Thickness(0, 4, 0, 4) });
-            AddContent(box);
+            AddField(inputName, box);
             var previous = "";
             box.TextChanged += (s, e) =>
             {
                 // The callback sees each change; when it says so, its verdict ends the dialog.
-                var close = onInputTextChanged?.Invoke(box.Text, previous, out var handled) ?? (handled = false);
+                var handled = false;
+                var close = onInputTextChanged != null && onInputTextChanged(box.Text, previous, out handled);
                 previous = box.Text;
                 if (close || handled)
                 {
