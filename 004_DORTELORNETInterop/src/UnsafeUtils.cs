@@ -27,15 +27,15 @@ namespace DORTELOR.NET.Interop
         }
 
         /// <summary>
-        /// Bytes before the terminating zero wide character of WideCharSize bytes.
+        /// Wide characters of WideCharSize bytes before the terminating zero one, as wcslen counts.
         /// </summary>
         internal static unsafe int __wcslen(nint ptr)
         {
             var p = (byte*)ptr;
             var length = 0;
-            while (!IsZeroChar(p + length))
+            while (!IsZeroChar(p + length * WideCharSize))
             {
-                length += WideCharSize;
+                length++;
             }
             return length;
         }

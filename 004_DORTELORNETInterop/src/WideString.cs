@@ -216,9 +216,9 @@ namespace DORTELOR.NET.Interop
             }
 
             var l = UnsafeUtils.__wcslen(ptr);
-            // l is passed to GetString as a byte count, using the same platform encoding as the
-            // constructor.
-            return _encoding.GetString((byte*)ptr, l);
+            // l counts wide characters; GetString takes their bytes, using the same platform
+            // encoding as the constructor.
+            return _encoding.GetString((byte*)ptr, l * UnsafeUtils.WideCharSize);
         }
 
         private string GetDebuggerDisplay()
