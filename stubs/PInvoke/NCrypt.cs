@@ -207,14 +207,14 @@ namespace PInvoke
         }
 
         /// <summary>
-        /// SmartCardGuid of a provider is the card number; SmartCardKeyCertificate of a key is the
+        /// SmartCardGuid of a provider is the card's 16-byte GUID; SmartCardKeyCertificate of a key is the
         /// certificate stored for its spec. A certificate store handle cannot be had here.
         /// </summary>
         public static byte[] NCryptGetProperty(SafeHandle hObject, string pszProperty, NCryptGetPropertyFlags dwFlags = NCryptGetPropertyFlags.None)
         {
             if (!VirtualCard.Present) throw new SecurityStatusException(SECURITY_STATUS.SCARD_E_NO_SMARTCARD);
             if (hObject is SafeProviderHandle && pszProperty == "SmartCardGuid")
-                return Encoding.UTF8.GetBytes(VirtualCard.Number);
+                return VirtualCard.Guid;
             if (hObject is SafeKeyHandle key && pszProperty == "SmartCardKeyCertificate")
             {
                 var file = VirtualCard.KeyFile(key.Container, (uint)key.Spec, "cer");

@@ -1,5 +1,5 @@
 // The virtual card the stand-ins share (a device: a plain stand-in). It is the folder named by the
-// environment variable DALNEVO_CARD: `reader`, `number`, `atr` (hex), `issuer.icf` once stored,
+// environment variable DALNEVO_CARD: `reader`, `number`, `guid` and `atr` (hex), `issuer.icf` once stored,
 // and one folder per key container holding `<spec>.key` per key pair and `<spec>.cer`,
 // `<spec>.req`, `<spec>.proof` per key spec (spec 0 for container-wide values).
 using System;
@@ -17,6 +17,15 @@ namespace PInvoke
         public static string Reader => File.ReadAllText(Path.Combine(Folder, "reader")).Trim();
 
         public static string Number => File.ReadAllText(Path.Combine(Folder, "number")).Trim();
+
+        public static byte[] Guid
+        {
+            get
+            {
+                var hex = File.ReadAllText(Path.Combine(Folder, "guid")).Trim();
+                return Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray();
+            }
+        }
 
         public static string[] Containers => Directory.GetDirectories(Folder).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal).ToArray();
 

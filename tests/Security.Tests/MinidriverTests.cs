@@ -23,7 +23,7 @@ public class MinidriverTests
     public void TheCardIsReadThroughTheReaderWinSCardChooses()
     {
         var card = new MinidriverCrypto();
-        Assert.Equal(TestCard.Number, card.GetCardNumber());
+        Assert.Equal("E0E1E2E3E4E5E6E7E8E9EAEBECEDEEEF", card.GetCardNumber());
         Assert.Equal(TestCard.Reader, card.ReaderName);
         Assert.Equal(new Dictionary<string, int> { ["Microsoft Smart Card Key Storage Provider"] = 0 }, card.GetAllProviders());
         Assert.Equal(new[] { "Objekt 1", "Objekt 2" }, card.GetKeyContainers());

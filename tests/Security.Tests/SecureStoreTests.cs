@@ -14,6 +14,7 @@ namespace Security.Tests;
 public class SecureStoreTests
 {
     private const int NteNotFound = unchecked((int)0x80090011);
+    private const int ScardUnknownReader = unchecked((int)0x80100009);
 
     public SecureStoreTests() => TestCard.Reset();
 
@@ -55,6 +56,13 @@ public class SecureStoreTests
         Assert.True(card.ImportRequest("MIIB-request", "Objekt 1", KeySpec.AT_SIGNATURE));
         Assert.Equal(BitConverter.GetBytes(12).Concat(Encoding.UTF8.GetBytes("MIIB-request")), card.ExportRequest("Objekt 1", KeySpec.AT_SIGNATURE));
         Assert.Null(card.ExportRequest("Objekt 1", KeySpec.AT_KEYEXCHANGE));
+        File.Delete(TestCard.File_("Objekt 1", "1.key"));
+        Assert.Null(card.ExportRequest("Objekt 1", KeySpec.AT_KEYEXCHANGE));
+
+        // A bare container name is opened on the chosen reader, which holds no card here.
+        card.ReaderName = "Other Reader";
+        var e = Assert.Throws<Win32Exception>(() => card.ExportRequest("Objekt 1", KeySpec.AT_SIGNATURE));
+        Assert.Equal(ScardUnknownReader, e.NativeErrorCode);
     }
 
     [Fact]

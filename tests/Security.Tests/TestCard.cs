@@ -11,6 +11,7 @@ public static class TestCard
 {
     public const string Reader = "Test Reader 0";
     public const string Number = "4242424242";
+    public static readonly byte[] Guid = Enumerable.Range(0xe0, 16).Select(i => (byte)i).ToArray();
     public static readonly byte[] Atr = { 0x3B, 0xDF, 0x18, 0x00, 0x81 };
     public static string Folder => Environment.GetEnvironmentVariable("DALNEVO_CARD");
 
@@ -20,6 +21,7 @@ public static class TestCard
         Directory.CreateDirectory(Folder);
         File.WriteAllText(Path.Combine(Folder, "reader"), Reader + "\n");
         File.WriteAllText(Path.Combine(Folder, "number"), Number + "\n");
+        File.WriteAllText(Path.Combine(Folder, "guid"), Convert.ToHexString(Guid));
         File.WriteAllText(Path.Combine(Folder, "atr"), Convert.ToHexString(Atr));
         foreach (var container in new[] { "Objekt 2", "Objekt 1" })
         {

@@ -52,8 +52,8 @@ namespace DalneVo.Minidriver
 						NCryptSetProperty(provider, "SmartCardReader", ReaderName);
 					// The card GUID property is read silently, so no PIN or UI prompt is shown.
 					byte[] data = NCryptGetProperty(provider, "SmartCardGuid", NCryptGetPropertyFlags.NCRYPT_SILENT_FLAG);
-					// The raw property bytes are decoded as UTF-8 text to form the card number.
-					return Encoding.UTF8.GetString(data);
+					// The card number is the binary card GUID written as hex digits.
+					return BitConverter.ToString(data).Replace("-", "");
 				}
 			}
 			catch (Exception e) when (e is SecurityStatusException)
@@ -124,6 +124,8 @@ namespace DalneVo.Minidriver
 					while ((status = NCryptEnumKeys(provider, GetFullReaderName(), out ptrKeyContainer, ref pEnumState)) == SECURITY_STATUS.ERROR_SUCCESS)
 					{
 						var container = Marshal.PtrToStructure<NCryptKeyName>(ptrKeyContainer);
+						NCryptFreeBuffer(ptrKeyContainer);
+						ptrKeyContainer = IntPtr.Zero;
 						if (!string.IsNullOrWhiteSpace(container.Name))
 							containers.Add(container.Name);
 					};
@@ -142,8 +144,8 @@ namespace DalneVo.Minidriver
 			}
 			finally
 			{
-				// Both enumeration buffers are owned by NCrypt and are freed once, after the loop
-				// ends.
+				// Both enumeration buffers are owned by NCrypt; each key name is freed once read, and
+				// what is left is freed here.
 				if (ptrKeyContainer != IntPtr.Zero)
 					NCryptFreeBuffer(ptrKeyContainer);
 				if (pEnumState != IntPtr.Zero)

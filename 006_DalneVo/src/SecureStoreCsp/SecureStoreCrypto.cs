@@ -270,7 +270,7 @@ namespace DalneVo.SecureStoreCsp
                 {
                     throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
                 }
-                var foo = new RSACryptoServiceProvider(new CspParameters((int)ProvRsaFull, ProviderName, fullContainerName) { Flags = CspProviderFlags.UseExistingKey });
+                using var foo = new RSACryptoServiceProvider(new CspParameters((int)ProvRsaFull, ProviderName, fullContainerName) { Flags = CspProviderFlags.UseExistingKey });
                 var hmm = GetKeyContainerCertificate(ref hProv, (uint)KeySpec.AT_KEYEXCHANGE);
                 var sed = GetKeyContainerCertificate(ref hProv, (uint)KeySpec.AT_SIGNATURE);
                 if (hmm != null)
@@ -320,8 +320,8 @@ namespace DalneVo.SecureStoreCsp
 
             try
             {
-                // The container name is passed here exactly as given, without the reader prefix.
-                bool success = AdvApi.CryptAcquireContext(ref hProv, containerName, ProviderName, (uint)_providerType, CryptVerifyContext);
+                // A bare container name is opened on the chosen reader, as `\\.\reader\container`.
+                bool success = AdvApi.CryptAcquireContext(ref hProv, GetFullContainerName(containerName), ProviderName, (uint)_providerType, CryptVerifyContext);
                 if (!success)
                 {
                     throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
@@ -391,7 +391,7 @@ namespace DalneVo.SecureStoreCsp
             try
             {
                 var fullContainerName = GetFullContainerName(containerName);
-                bool success = AdvApi.CryptAcquireContext(ref hProv, containerName, ProviderName, (uint)_providerType, CryptVerifyContext);
+                bool success = AdvApi.CryptAcquireContext(ref hProv, fullContainerName, ProviderName, (uint)_providerType, CryptVerifyContext);
                 if (!success)
                 {
                     lastError = Marshal.GetLastWin32Error();
@@ -401,11 +401,12 @@ namespace DalneVo.SecureStoreCsp
                 if (!success)
                 {
                     lastError = Marshal.GetLastWin32Error();
-                    // A missing key does not throw here. hKey then stays zero.
+                    // A missing key does not throw: it holds no request, so null is returned.
                     if (lastError != NteNoKey)
                     {
                         throw new System.ComponentModel.Win32Exception(lastError);
                     }
+                    return null;
                 }
                 uint len = 0;
                 if (AdvApi.CryptGetKeyParam(hKey, KpEnrollment, null, ref len, 0))
@@ -478,7 +479,7 @@ namespace DalneVo.SecureStoreCsp
 
             try
             {
-                bool success = AdvApi.CryptAcquireContext(ref hProv, containerName, ProviderName, this._providerType, CryptVerifyContext);
+                bool success = AdvApi.CryptAcquireContext(ref hProv, GetFullContainerName(containerName), ProviderName, this._providerType, CryptVerifyContext);
                 if (!success)
                 {
                     lastError = Marshal.GetLastWin32Error();
@@ -588,7 +589,7 @@ namespace DalneVo.SecureStoreCsp
 
             try
             {
-                bool success = AdvApi.CryptAcquireContext(ref hProv, containerName, ProviderName, this._providerType, CryptVerifyContext);
+                bool success = AdvApi.CryptAcquireContext(ref hProv, GetFullContainerName(containerName), ProviderName, this._providerType, CryptVerifyContext);
                 if (!success)
                 {
                     throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
@@ -671,6 +672,7 @@ namespace DalneVo.SecureStoreCsp
             RSAParameters pubKey_cert = ((RSACryptoServiceProvider)cert.PublicKey.Key).ExportParameters(false);
 
             var containersList = GetKeyContainers();
+            if (containersList == null) return false;
 
             // A matching signature key is tried first. If none matches, or the import there
             // returns non-zero, the key-exchange key is searched and tried next.
@@ -777,6 +779,7 @@ namespace DalneVo.SecureStoreCsp
                         {
                             throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
                         }
+                        hProv = IntPtr.Zero;
                     }
                 }
             }

@@ -70,7 +70,11 @@ namespace DalneVo.Utils
 
                             var rsaParameters = cngKey.ExportParameters(true);
                             var blob = cngKey.Key.Export(CngKeyBlobFormat.GenericPrivateBlob);
-                            NCrypt.NCryptSetProperty(safeKey, SharedCrypto.BCRYPT_RSAPRIVATE_BLOB, blob, blob.Length, 0);
+                            res = NCrypt.NCryptSetProperty(safeKey, SharedCrypto.BCRYPT_RSAPRIVATE_BLOB, blob, blob.Length, 0);
+                            if (res != SECURITY_STATUS.ERROR_SUCCESS)
+                            {
+                                throw new Win32Exception((int)res);
+                            }
                         };
                     }
                     else if (publicKeyOid == "1.2.840.10045.2.1")
@@ -91,7 +95,11 @@ namespace DalneVo.Utils
                             }
 
                             var blob = cngKey.Key.Export(CngKeyBlobFormat.GenericPrivateBlob);
-                            NCrypt.NCryptSetProperty(safeKey, SharedCrypto.BCRYPT_ECDSAPRIVATE_BLOB, blob, blob.Length, 0);
+                            res = NCrypt.NCryptSetProperty(safeKey, SharedCrypto.BCRYPT_ECDSAPRIVATE_BLOB, blob, blob.Length, 0);
+                            if (res != SECURITY_STATUS.ERROR_SUCCESS)
+                            {
+                                throw new Win32Exception((int)res);
+                            }
                         };
                     }
                     else

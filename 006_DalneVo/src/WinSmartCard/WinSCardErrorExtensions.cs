@@ -7,7 +7,7 @@ namespace DalneVo.WinSmartCard
             // Only zero counts as success; any other code throws.
             if (errorCode != 0)
             {
-                throw new WinSCardException("WinSCard", errorCode);
+                throw new WinSCardException(methodName, errorCode);
             }
         }
     }
