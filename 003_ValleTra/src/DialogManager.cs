@@ -171,8 +171,9 @@ namespace ValleTra
             if (onLoaded != null)
                 wd.Loaded += (s, e) => onLoaded();
             IsDialogOpen = true;
-            // Closing by any route, including a click outside the dialog, resets the open state.
-            wd.Closed += (s, e) => SetDialogHidden(); // set win as not busy if user clicks outside dialog 
+            // Closing by any route, including a click outside the dialog, resets the open state,
+            // unless another dialog has replaced this one.
+            wd.Closed += (s, e) => { if (_waitDialog == wd) SetDialogHidden(); }; // set win as not busy if user clicks outside dialog 
             return wd.ShowDisposableAsync();
         }
 
@@ -190,9 +191,9 @@ namespace ValleTra
             cd.Content = dialog;
             IsDialogOpen = true;
             await cd.ShowAsync();
-            // Cleared only after the dialog closes; the checkbox state is read after that, from
-            // the view that was shown.
-            IsDialogOpen = false;
+            // Cleared only after the dialog closes, unless a newer dialog took its place; the
+            // checkbox state is read after that, from the view that was shown.
+            if (_contentDialog == cd) IsDialogOpen = false;
             return dialog.IsCheckBoxChecked;
         }
 
@@ -214,7 +215,7 @@ namespace ValleTra
             cd.Content = dialog;
             IsDialogOpen = true;
             await cd.ShowAsync();
-            IsDialogOpen = false;
+            if (_contentDialog == cd) IsDialogOpen = false;
         }
 
         public virtual Task ShowErrorDialogAsync(string title, string message, string confirmButtonContent, bool hideErrIcon) => ShowErrorDialogAsync(title, confirmButtonContent, hideErrIcon, new[] { (StyleableString)message });
@@ -228,7 +229,7 @@ namespace ValleTra
             cd.Content = dialog;
             IsDialogOpen = true;
             await cd.ShowAsync();
-            IsDialogOpen = false;
+            if (_contentDialog == cd) IsDialogOpen = false;
         }
 
         public virtual Task ShowInfoDialogAsync(string title, string message, string confirmButtonContent) => ShowInfoDialogAsync(title, confirmButtonContent, new[] { (StyleableString)message });
@@ -242,7 +243,7 @@ namespace ValleTra
             cd.Content = dialog;
             IsDialogOpen = true;
             await cd.ShowAsync();
-            IsDialogOpen = false;
+            if (_contentDialog == cd) IsDialogOpen = false;
         }
 
         public virtual Task<string> ShowPasswordDialogAsync(string title, string message, string passwordBoxHeader, string passwordBoxPlaceholder, string confirmButtonText, string declineButtonText) => ShowPasswordDialogAsync(title, passwordBoxHeader, passwordBoxPlaceholder, confirmButtonText, declineButtonText, new[] { (StyleableString)message });
@@ -256,7 +257,7 @@ namespace ValleTra
             cd.Content = dialogView;
             IsDialogOpen = true;
             await cd.ShowAsync();
-            IsDialogOpen = false;
+            if (_contentDialog == cd) IsDialogOpen = false;
             // The value is read from the view after it closes; what it holds after a decline
             // depends on PasswordDialogView.
             return dialogView.Password;
@@ -273,7 +274,7 @@ namespace ValleTra
             cd.Content = dialogView;
             IsDialogOpen = true;
             await cd.ShowAsync();
-            IsDialogOpen = false;
+            if (_contentDialog == cd) IsDialogOpen = false;
             return dialogView.IsAccepted;
         }
 
@@ -293,7 +294,7 @@ namespace ValleTra
             cd.Content = view;
             IsDialogOpen = true;
             await cd.ShowAsync();
-            IsDialogOpen = false;
+            if (_contentDialog == cd) IsDialogOpen = false;
             return view.InputText;
         }
 
@@ -461,7 +462,7 @@ namespace ValleTra
             };
             IsDialogOpen = true;
             await cd.ShowAsync();
-            IsDialogOpen = false;
+            if (_contentDialog == cd) IsDialogOpen = false;
             return result;
         }
     }
