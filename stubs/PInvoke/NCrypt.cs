@@ -207,8 +207,8 @@ namespace PInvoke
         }
 
         /// <summary>
-        /// SmartCardGuid of a provider is the card's 16-byte GUID; SmartCardKeyCertificate of a key is the
-        /// certificate stored for its spec. A certificate store handle cannot be had here.
+        /// SmartCardGuid of a provider is the card's 16-byte GUID; SmartCardKeyCertificate of a key is
+        /// the certificate stored for its spec. A certificate store handle cannot be had here.
         /// </summary>
         public static byte[] NCryptGetProperty(SafeHandle hObject, string pszProperty, NCryptGetPropertyFlags dwFlags = NCryptGetPropertyFlags.None)
         {

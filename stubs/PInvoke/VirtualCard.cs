@@ -1,6 +1,6 @@
 // The virtual card the stand-ins share (a device: a plain stand-in). It is the folder named by the
-// environment variable DALNEVO_CARD: `reader`, `number`, `guid` and `atr` (hex), `issuer.icf` once stored,
-// and one folder per key container holding `<spec>.key` per key pair and `<spec>.cer`,
+// environment variable DALNEVO_CARD: `reader`, `number`, `guid` and `atr` (hex), `issuer.icf` once
+// stored, and one folder per key container holding `<spec>.key` per key pair and `<spec>.cer`,
 // `<spec>.req`, `<spec>.proof` per key spec (spec 0 for container-wide values).
 using System;
 using System.IO;
