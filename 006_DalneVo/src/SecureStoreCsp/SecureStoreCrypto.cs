@@ -270,18 +270,18 @@ namespace DalneVo.SecureStoreCsp
                 {
                     throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
                 }
-                using var foo = new RSACryptoServiceProvider(new CspParameters((int)ProvRsaFull, ProviderName, fullContainerName) { Flags = CspProviderFlags.UseExistingKey });
-                var hmm = GetKeyContainerCertificate(ref hProv, (uint)KeySpec.AT_KEYEXCHANGE);
-                var sed = GetKeyContainerCertificate(ref hProv, (uint)KeySpec.AT_SIGNATURE);
-                if (hmm != null)
+                using var existingKey = new RSACryptoServiceProvider(new CspParameters((int)ProvRsaFull, ProviderName, fullContainerName) { Flags = CspProviderFlags.UseExistingKey });
+                var exchangeCert = GetKeyContainerCertificate(ref hProv, (uint)KeySpec.AT_KEYEXCHANGE);
+                var signatureCert = GetKeyContainerCertificate(ref hProv, (uint)KeySpec.AT_SIGNATURE);
+                if (exchangeCert != null)
                 {
-                    certsList.Add(hmm);
+                    certsList.Add(exchangeCert);
                 }
                 // When both key specs carry the same certificate, it is listed only once.
                 // X509Certificate.Equals compares issuer and serial number.
-                if (sed != null && !sed.Equals(hmm))
+                if (signatureCert != null && !signatureCert.Equals(exchangeCert))
                 {
-                    certsList.Add(sed);
+                    certsList.Add(signatureCert);
                 }
             }
             finally
@@ -321,7 +321,7 @@ namespace DalneVo.SecureStoreCsp
             try
             {
                 // A bare container name is opened on the chosen reader, as `\\.\reader\container`.
-                bool success = AdvApi.CryptAcquireContext(ref hProv, GetFullContainerName(containerName), ProviderName, (uint)_providerType, CryptVerifyContext);
+                bool success = AdvApi.CryptAcquireContext(ref hProv, GetFullContainerName(containerName), ProviderName, _providerType, CryptVerifyContext);
                 if (!success)
                 {
                     throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
@@ -391,7 +391,7 @@ namespace DalneVo.SecureStoreCsp
             try
             {
                 var fullContainerName = GetFullContainerName(containerName);
-                bool success = AdvApi.CryptAcquireContext(ref hProv, fullContainerName, ProviderName, (uint)_providerType, CryptVerifyContext);
+                bool success = AdvApi.CryptAcquireContext(ref hProv, fullContainerName, ProviderName, _providerType, CryptVerifyContext);
                 if (!success)
                 {
                     lastError = Marshal.GetLastWin32Error();
