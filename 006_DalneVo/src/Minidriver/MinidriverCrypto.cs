@@ -56,9 +56,8 @@ namespace DalneVo.Minidriver
 					return BitConverter.ToString(data).Replace("-", "");
 				}
 			}
-			catch (Exception e) when (e is SecurityStatusException)
+			catch (SecurityStatusException se)
 			{
-				var se = e as SecurityStatusException;
 				throw new Win32Exception((int)se.NativeErrorCode);
 			}
 			catch (Exception e)
@@ -88,9 +87,8 @@ namespace DalneVo.Minidriver
 				}
 				return providers;
 			}
-			catch (Exception e) when (e is SecurityStatusException)
+			catch (SecurityStatusException se)
 			{
-				var se = e as SecurityStatusException;
 				throw new Win32Exception((int)se.NativeErrorCode);
 			}
 			catch (Exception)
@@ -133,9 +131,8 @@ namespace DalneVo.Minidriver
 				// Callers get null, not an empty list, when the card has no named containers.
 				return containers.Count > 0 ? containers : null;
 			}
-			catch (Exception e) when (e is SecurityStatusException)
+			catch (SecurityStatusException se)
 			{
-				var se = e as SecurityStatusException;
 				throw new Win32Exception((int)se.NativeErrorCode);
 			}
 			catch (Exception e)
@@ -209,9 +206,8 @@ namespace DalneVo.Minidriver
 					}
 				}
 			}
-			catch (Exception e) when (e is SecurityStatusException)
+			catch (SecurityStatusException se)
 			{
-				var se = e as SecurityStatusException;
 				throw new Win32Exception((int)se.NativeErrorCode);
 			}
 			catch (Exception e)
@@ -268,7 +264,7 @@ namespace DalneVo.Minidriver
 				var containerNameBuffer = Encoding.Unicode.GetBytes(containerName);
 				// The container name buffer is both input and output here: the driver writes the
 				// container index back into it, and only its first byte is read as the index.
-				ret = pfnCardGetProperty(pCardData, "DORTELOR SecureStore Minidriver container index", containerNameBuffer, (uint)containerNameBuffer.Length, out cbData, 0);
+				ret = pfnCardGetProperty(pCardData, DortelorMinidriverPropertyidentifiers.CP_CONTAINER_INDEX, containerNameBuffer, (uint)containerNameBuffer.Length, out cbData, 0);
 				if (ret != (uint)Win32ErrorCode.ERROR_SUCCESS)
 					throw new Win32Exception((int)ret);
 				// Only one byte is read, so the index is limited to 0–255, matching the byte
@@ -278,18 +274,17 @@ namespace DalneVo.Minidriver
 				// The request text is stored as UTF-8 bytes without a trailing zero.
 				var requestBytes = Encoding.UTF8.GetBytes(request);
 				var fn = Marshal.GetDelegateForFunctionPointer<pfnCardSetContainerProperty>(data.pfnCardSetContainerProperty);
-				ret = fn(pCardData, bContainerIndex, "DORTELOR SecureStore Minidriver cert request", requestBytes, (uint)requestBytes.Length, 0);
+				ret = fn(pCardData, bContainerIndex, DortelorMinidriverPropertyidentifiers.CCP_CERT_REQUEST, requestBytes, (uint)requestBytes.Length, 0);
 
 				if (ret != (uint)Win32ErrorCode.ERROR_SUCCESS)
 					throw new Win32Exception((int)ret);
 
 				return true;
 			}
-			catch (Exception e) when (e is SecurityStatusException)
+			catch (SecurityStatusException se)
 			{
-				if (e is Win32Exception)
+				if (se is Win32Exception)
 					throw;
-				var se = e as SecurityStatusException;
 				throw new Win32Exception((int)se.NativeErrorCode);
 			}
 			catch (Exception e)
@@ -346,7 +341,7 @@ namespace DalneVo.Minidriver
 
 				uint cbData = 0;
 				var containerNameBuffer = Encoding.Unicode.GetBytes(containerName);
-				ret = pfnCardGetProperty(pCardData, "DORTELOR SecureStore Minidriver container index", containerNameBuffer, (uint)containerNameBuffer.Length, out cbData, 0);
+				ret = pfnCardGetProperty(pCardData, DortelorMinidriverPropertyidentifiers.CP_CONTAINER_INDEX, containerNameBuffer, (uint)containerNameBuffer.Length, out cbData, 0);
 				if (ret != (uint)Win32ErrorCode.ERROR_SUCCESS)
 					throw new Win32Exception((int)ret);
 				byte bContainerIndex = containerNameBuffer[0];
@@ -356,12 +351,12 @@ namespace DalneVo.Minidriver
 				// retried once with exactly that size.
 				var requestBytes = new byte[10 * 1024];
 				var fn = Marshal.GetDelegateForFunctionPointer<pfnCardGetContainerProperty>(data.pfnCardGetContainerProperty);
-				ret = fn(pCardData, bContainerIndex, "DORTELOR SecureStore Minidriver cert request", requestBytes, (uint)requestBytes.Length, out cbData, 0);
+				ret = fn(pCardData, bContainerIndex, DortelorMinidriverPropertyidentifiers.CCP_CERT_REQUEST, requestBytes, (uint)requestBytes.Length, out cbData, 0);
 
 				if (ret == SCARD_E_INSUFFICIENT_BUFFER)
 				{
 					requestBytes = new byte[cbData];
-					ret = fn(pCardData, bContainerIndex, "DORTELOR SecureStore Minidriver cert request", requestBytes, (uint)requestBytes.Length, out cbData, 0);
+					ret = fn(pCardData, bContainerIndex, DortelorMinidriverPropertyidentifiers.CCP_CERT_REQUEST, requestBytes, (uint)requestBytes.Length, out cbData, 0);
 				}
 				if (ret != (uint)Win32ErrorCode.ERROR_SUCCESS)
 					throw new Win32Exception((int)ret);
@@ -370,11 +365,10 @@ namespace DalneVo.Minidriver
 				// are returned; for a 700-byte request, the first 700 of the 10240 bytes are kept.
 				return requestBytes.Take((int)cbData).ToArray();
 			}
-			catch (Exception e) when (e is SecurityStatusException)
+			catch (SecurityStatusException se)
 			{
-				if (e is Win32Exception)
+				if (se is Win32Exception)
 					throw;
-				var se = e as SecurityStatusException;
 				throw new Win32Exception((int)se.NativeErrorCode);
 			}
 			catch (Exception e)
@@ -427,7 +421,7 @@ namespace DalneVo.Minidriver
 
 					var containerNameBuffer = Encoding.Unicode.GetBytes(containerName);
 					uint cbData = 0;
-					ret = pfnCardGetProperty(pCardData, "DORTELOR SecureStore Minidriver container index", containerNameBuffer, (uint)containerNameBuffer.Length, out cbData, 0);
+					ret = pfnCardGetProperty(pCardData, DortelorMinidriverPropertyidentifiers.CP_CONTAINER_INDEX, containerNameBuffer, (uint)containerNameBuffer.Length, out cbData, 0);
 					if (ret != (uint)Win32ErrorCode.ERROR_SUCCESS)
 						throw new Win32Exception((int)ret);
 					byte bContainerIndex = containerNameBuffer[0];
@@ -441,7 +435,7 @@ namespace DalneVo.Minidriver
 					else if (ERROR_NOT_FOUND == ret && issuerIcf != null)
 					{ //Try to import the issuer cert and retry importing the cert
 						var issuerCert = Marshal.GetDelegateForFunctionPointer<pfnCardSetProperty>(data.pfnCardSetProperty);
-						ret = issuerCert(pCardData, "DORTELOR SecureStore Minidriver import root cert DORTELOR format", issuerIcf, (uint)issuerIcf.Length, 0x00000000);
+						ret = issuerCert(pCardData, DortelorMinidriverPropertyidentifiers.CP_IMPORT_ROOT_CERT_DORTELOR, issuerIcf, (uint)issuerIcf.Length, 0x00000000);
 						if (ret != (uint)Win32ErrorCode.ERROR_SUCCESS)
 							throw new Win32Exception((int)ret);
 
@@ -467,9 +461,8 @@ namespace DalneVo.Minidriver
 					Marshal.FreeHGlobal(pCardData);
 				}
 			}
-			catch (Exception e) when (e is SecurityStatusException)
+			catch (SecurityStatusException se)
 			{
-				var se = e as SecurityStatusException;
 				throw new Win32Exception((int)se.NativeErrorCode);
 			}
 			catch (Exception e)
@@ -512,7 +505,7 @@ namespace DalneVo.Minidriver
 
 				uint cbData = 0;
 				var containerNameBuffer = Encoding.Unicode.GetBytes(containerName);
-				ret = pfnCardGetProperty(pCardData, "DORTELOR SecureStore Minidriver container index", containerNameBuffer, (uint)containerNameBuffer.Length, out cbData, 0);
+				ret = pfnCardGetProperty(pCardData, DortelorMinidriverPropertyidentifiers.CP_CONTAINER_INDEX, containerNameBuffer, (uint)containerNameBuffer.Length, out cbData, 0);
 
 				if (ret != (uint)Win32ErrorCode.ERROR_SUCCESS)
 					throw new Win32Exception((int)ret);
@@ -525,11 +518,11 @@ namespace DalneVo.Minidriver
 				cbData = 0;
 
 				var fn = Marshal.GetDelegateForFunctionPointer<pfnCardGetContainerProperty>(data.pfnCardGetContainerProperty);
-				ret = fn(pCardData, bContainerIndex, "DORTELOR SecureStore Minidriver Key origin proof", pdData, (uint)pdData.Length, out cbData, 0);
+				ret = fn(pCardData, bContainerIndex, DortelorMinidriverPropertyidentifiers.CCP_KEY_ORIGIN_PROOF, pdData, (uint)pdData.Length, out cbData, 0);
 				if (ret == SCARD_E_INSUFFICIENT_BUFFER)
 				{
 					pdData = new byte[5 * 1024];
-					ret = fn(pCardData, bContainerIndex, "DORTELOR SecureStore Minidriver Key origin proof", pdData, (uint)pdData.Length, out cbData, 0);
+					ret = fn(pCardData, bContainerIndex, DortelorMinidriverPropertyidentifiers.CCP_KEY_ORIGIN_PROOF, pdData, (uint)pdData.Length, out cbData, 0);
 					if (ret != (uint)Win32ErrorCode.ERROR_SUCCESS)
 						throw new Win32Exception((int)ret);
 				}
@@ -560,9 +553,8 @@ namespace DalneVo.Minidriver
 				}
 				return pdOut;
 			}
-			catch (Exception e) when (e is SecurityStatusException)
+			catch (SecurityStatusException se)
 			{
-				var se = e as SecurityStatusException;
 				throw new Win32Exception((int)se.NativeErrorCode);
 			}
 			catch (Exception e)
@@ -700,7 +692,7 @@ namespace DalneVo.Minidriver
 			foreach (var containerName in arContainerNames)
 			{
 				IList<X509Certificate2> arcert = GetKeyContainersCertificates(containerName);
-				if (arcert != null && arcert != null && arcert.Count > 0)
+				if (arcert != null && arcert.Count > 0)
 					certs.AddRange(arcert.ToArray());
 			}
 			return certs;
@@ -730,7 +722,7 @@ namespace DalneVo.Minidriver
 				// The enum value is sent as a single byte, so only values from 0 to 255 keep their
 				// meaning.
 				var defaultSignatureKeyTypeProp = new byte[] { (byte)defaultSignatureKeyType };
-				var res = setCardProperty(pCardData, "DORTELOR SecureStore Minidriver default signature key type", defaultSignatureKeyTypeProp, (uint)defaultSignatureKeyTypeProp.Length, 0x00000000);
+				var res = setCardProperty(pCardData, DortelorMinidriverPropertyidentifiers.CP_DEFAULT_SIGNATURE_KEY_TYPE, defaultSignatureKeyTypeProp, (uint)defaultSignatureKeyTypeProp.Length, 0x00000000);
 				if (res != (uint)Win32ErrorCode.ERROR_SUCCESS)
 					throw new Win32Exception((int)res);
 
@@ -967,9 +959,8 @@ namespace DalneVo.Minidriver
 				// GetCardRootCertificates share this rule.
 				return retVal.Count > 0 ? retVal : null;
 			}
-			catch (Exception e) when (e is SecurityStatusException)
+			catch (SecurityStatusException se)
 			{
-				var se = e as SecurityStatusException;
 				throw new Win32Exception((int)se.NativeErrorCode);
 			}
 			catch (Exception e)
