@@ -9,7 +9,7 @@ namespace ZalreTo
 
         private readonly int _major;
         private readonly int _minor;
-        private readonly int _buid;
+        private readonly int _build;
         private readonly int _revision;
 
         #endregion
@@ -25,7 +25,7 @@ namespace ZalreTo
             version = version.Remove(0, version.IndexOf('.') + 1);
             _minor = Convert.ToInt32(version.Substring(0, version.IndexOf('.')));
             version = version.Remove(0, version.IndexOf('.') + 1);
-            _buid = Convert.ToInt32(version.Substring(0, version.IndexOf('.')));
+            _build = Convert.ToInt32(version.Substring(0, version.IndexOf('.')));
             version = version.Remove(0, version.IndexOf('.') + 1);
             _revision = Convert.ToInt32(version);
         }
@@ -34,13 +34,13 @@ namespace ZalreTo
         {
             _major = major;
             _minor = minor;
-            _buid = build;
+            _build = build;
             _revision = revision;
         }
 
         public static bool operator ==(AppVersion versionToCompare1, AppVersion versionToCompare2) => versionToCompare1._major == versionToCompare2._major
                            && versionToCompare1._minor == versionToCompare2._minor
-                           && versionToCompare1._buid == versionToCompare2._buid
+                           && versionToCompare1._build == versionToCompare2._build
                            && versionToCompare1._revision == versionToCompare2._revision;
 
         public static bool operator !=(AppVersion versionToCompare1, AppVersion versionToCompare2) => !(versionToCompare1 == versionToCompare2);
@@ -67,11 +67,11 @@ namespace ZalreTo
             {
                 isLesser = false;
             }
-            else if (versionToCompare1._buid < versionToCompare2._buid)
+            else if (versionToCompare1._build < versionToCompare2._build)
             {
                 isLesser = true;
             }
-            else if (versionToCompare1._buid > versionToCompare2._buid)
+            else if (versionToCompare1._build > versionToCompare2._build)
             {
                 isLesser = false;
             }
@@ -102,7 +102,7 @@ namespace ZalreTo
         public override readonly string ToString()
         {
             var builder = new StringBuilder();
-            _ = builder.AppendFormat("{0}.{1}.{2}.{3}", _major, _minor, _buid, _revision);
+            _ = builder.AppendFormat("{0}.{1}.{2}.{3}", _major, _minor, _build, _revision);
             return builder.ToString();
         }
     }

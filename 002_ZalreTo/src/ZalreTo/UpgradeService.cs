@@ -22,7 +22,7 @@ internal class UpgradeService
 	private VersionXml versionXml;
 	private string downloadPath;
 	private string _msiPath;
-	private ZalreTo.Core.DORTELORUpgrade _upgradeWrapper;
+	private DORTELORUpgrade _upgradeWrapper;
 	private bool writeEventLog;
 
 	public UpgradeService(Assembly appAssembly, string upgradeServerUrl, DORTELOR_LogInterface dortelorLogInterface, string distroId = UpgradeManager.DISTRIB_DEFAULT)
@@ -57,7 +57,7 @@ internal class UpgradeService
 
 		string schemaPath = appPath + @"dortelor_upgrade_klient\RelaxNG";
 
-		var language = ZalreTo.Core.Language.cz;
+		var language = Language.cz;
 
 		string configXml = DirectoryUtils.GetExecutePath(appAssembly);
 
@@ -67,18 +67,18 @@ internal class UpgradeService
 
 		try
 		{
-			_upgradeWrapper = new ZalreTo.Core.DORTELORUpgrade(dortelorLogInterface, config);
+			_upgradeWrapper = new DORTELORUpgrade(dortelorLogInterface, config);
 		}
 		catch (DortelorUpgradeCoreNetException ex)
 		{
-			ZalreToErrorCodes ee = ex.ErrorCode switch
+			ZalreToErrorCodes errorCode = ex.ErrorCode switch
 			{
-				ZalreTo.Core.DORTELORUpgradeResult.ERR_BAD_LOG_LEVEL => ZalreToErrorCodes.DortelorUpgradeSetLogLevel,
-				ZalreTo.Core.DORTELORUpgradeResult.ERR_NO_CONFIG => ZalreToErrorCodes.DortelorUpgradeLoadConfig,
-				ZalreTo.Core.DORTELORUpgradeResult.ERR_BAD_CONFIG => ZalreToErrorCodes.DortelorUpgradeLoadConfig,
+				DORTELORUpgradeResult.ERR_BAD_LOG_LEVEL => ZalreToErrorCodes.DortelorUpgradeSetLogLevel,
+				DORTELORUpgradeResult.ERR_NO_CONFIG => ZalreToErrorCodes.DortelorUpgradeLoadConfig,
+				DORTELORUpgradeResult.ERR_BAD_CONFIG => ZalreToErrorCodes.DortelorUpgradeLoadConfig,
 				_ => ZalreToErrorCodes.DortelorUpgradeInit,
 			};
-			throw new ZalreToException(ee, ex.Message);
+			throw new ZalreToException(errorCode, ex.Message);
 		}
 	}
 
@@ -149,9 +149,9 @@ internal class UpgradeService
 			return false;
 		}
 
-		ZalreTo.Core.DORTELORUpgradeResult result = await _upgradeWrapper.DownloadUpdateAsync();
+		DORTELORUpgradeResult result = await _upgradeWrapper.DownloadUpdateAsync();
 
-		if (result != ZalreTo.Core.DORTELORUpgradeResult.OK)
+		if (result != DORTELORUpgradeResult.OK)
 		{
 			UpdateFailed(ZalreToErrorCodes.DownloadUpgradeFilesFailed, $"1. Download files - HRes: {result}.");
 			return false;
@@ -244,20 +244,20 @@ internal class UpgradeService
 		}
 		var msiParams = TransformMsiParamPath(versionXml.MsiParameters);
 
-		var installerParams = new InstallerParams(ZalreTo.Core.DORTELORUpgrEnvironment.Prod,
+		var installerParams = new InstallerParams(DORTELORUpgrEnvironment.Prod,
 																							versionXml.MsiFilePath ?? throw new ZalreToException(ZalreToErrorCodes.Undefined, "MsiFilePath is null in versionXml!"),
 																							versionXml.MsiMethod ?? throw new ZalreToException(ZalreToErrorCodes.Undefined, "MsiMethod is null in versionXml!"),
 																							msiParams,
 																							timeout_sec);
 
-		ZalreTo.Core.DORTELORUpgradeResult? installResult = _upgradeWrapper?.RunExternalInstallerUsingIM(installerParams);
+		DORTELORUpgradeResult? installResult = _upgradeWrapper?.RunExternalInstallerUsingIM(installerParams);
 
-		if (installResult == ZalreTo.Core.DORTELORUpgradeResult.TERMINATE_APP)
+		if (installResult == DORTELORUpgradeResult.TERMINATE_APP)
 		{
 			return UpdateResults.AppShutdownNeeded;
 		}
 
-		if (installResult != ZalreTo.Core.DORTELORUpgradeResult.OK)
+		if (installResult != DORTELORUpgradeResult.OK)
 		{
 			return UpdateResults.Failed;
 		}

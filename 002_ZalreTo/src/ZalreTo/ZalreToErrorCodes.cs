@@ -51,9 +51,9 @@ public enum ZalreToErrorCodes
 	/// </summary>
 	DownloadUpdateMsiFileFailed = 8,
 
-		/// <summary>
-		/// Error occurs when the downloaded MSI file cannot be saved to the temporary directory.
-		/// </summary>
+	/// <summary>
+	/// Error occurs when the downloaded MSI file cannot be saved to the temporary directory.
+	/// </summary>
 	MsiFileDownloadedButNotSaved = 9,
 
 	/// <summary>

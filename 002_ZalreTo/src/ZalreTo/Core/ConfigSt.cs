@@ -1,4 +1,3 @@
-using ZalreTo.Core;
 using System.Runtime.InteropServices;
 
 namespace ZalreTo.Core;

@@ -36,7 +36,7 @@ public class DORTELORUpgrade : IDisposable
 	private bool _updateAvailable;
 	private bool _updateDownloaded;
 
-	#region Construktors
+	#region Constructors
 
 	/// <summary>
 	/// The order is fixed: hook up logging, set the level, load the config, then initialise the
@@ -54,7 +54,7 @@ public class DORTELORUpgrade : IDisposable
 			// Disposed at the end of the if block, after the native library has been given its
 			// logger handle.
 			using var nativeLibId = (WideString)"dortelor_upgrade_klient";
-			_logger?.CreateLogger(nativeLibId, out _loggerHandleOfNativeLib);
+			_logger.CreateLogger(nativeLibId, out _loggerHandleOfNativeLib);
 
 			if(!InitLogging(_loggerHandleOfNativeLib))
 			{
@@ -128,8 +128,7 @@ public class DORTELORUpgrade : IDisposable
 		var cs = new ConfigSt();
 		ConfigToConfigStructMapper.Map(c, ref cs);
 
-		var res = DORTELORUpgradeKlient.ICAUPGR_LoadConfiguration_C(cs);
-		return res;
+		return DORTELORUpgradeKlient.ICAUPGR_LoadConfiguration_C(cs);
 	}
 
 	/// <summary>
@@ -152,18 +151,16 @@ public class DORTELORUpgrade : IDisposable
 
 	private DORTELORUpgradeResult DownloadUpdate()
 	{
-		var res = DORTELORUpgradeKlient.ICAUPGR_DownloadUpdates_C();
-		return res;
+		return DORTELORUpgradeKlient.ICAUPGR_DownloadUpdates_C();
 	}
 
 	private DORTELORUpgradeResult ImplRunExternalInstallerUsingIM(InstallerParams instParams)
 	{
-		var res = DORTELORUpgradeKlient.ICAUPGR_RunExternalInstallerUsingIM((int)instParams.Environment,
-																	   instParams.Installer_file,
-																	   instParams.MsiMethod,
-																	   instParams.MsiParameters,
-																	   instParams.MsiTimeout);
-		return res;
+		return DORTELORUpgradeKlient.ICAUPGR_RunExternalInstallerUsingIM((int)instParams.Environment,
+																	  instParams.Installer_file,
+																	  instParams.MsiMethod,
+																	  instParams.MsiParameters,
+																	  instParams.MsiTimeout);
 	}
 
 	private DORTELORUpgradeResult Uninitialize()
@@ -197,7 +194,7 @@ public class DORTELORUpgrade : IDisposable
 		{
 			if(_logger != null)
 			{
-				_logger?.DestroyLogger(_loggerHandleOfNativeLib);
+				_logger.DestroyLogger(_loggerHandleOfNativeLib);
 			}
 
 			Uninitialize();

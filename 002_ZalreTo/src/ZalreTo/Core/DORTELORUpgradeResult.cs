@@ -48,8 +48,7 @@ public enum DORTELORUpgradeResult
 	ERR_NO_CONFIG = 8028,        // config not found (msg)
 	ERR_DOWNLOAD_PATH = 8029,    // download path does not exists or is empty string
 	ERR_COPY_DLL = 8030,         // unable to copy dll
-				   ERR_BAD_CONFIG = 8031,       // bad config
-
-				 ERR_BACKUP_FAILED = 8032,	// pokud nelze zalohovat
+	ERR_BAD_CONFIG = 8031,       // bad config
+	ERR_BACKUP_FAILED = 8032,	// pokud nelze zalohovat
 	ERR_RUN_UPDATE_PROCCESS_FAILED = 8033,
 }
