@@ -194,8 +194,8 @@ namespace DORTELOR.NET.Interop
                 return null;
             }
 
-            var l = UnsafeUtils.__strlen(ptr);
-            return Encoding.UTF8.GetString((byte*)ptr, l);
+            var length = UnsafeUtils.__strlen(ptr);
+            return Encoding.UTF8.GetString((byte*)ptr, length);
         }
 
         private string GetDebuggerDisplay()

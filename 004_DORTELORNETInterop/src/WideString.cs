@@ -215,10 +215,10 @@ namespace DORTELOR.NET.Interop
                 return null;
             }
 
-            var l = UnsafeUtils.__wcslen(ptr);
-            // l counts wide characters; GetString takes their bytes, using the same platform
+            var length = UnsafeUtils.__wcslen(ptr);
+            // length counts wide characters; GetString takes their bytes, using the same platform
             // encoding as the constructor.
-            return _encoding.GetString((byte*)ptr, l * UnsafeUtils.WideCharSize);
+            return _encoding.GetString((byte*)ptr, length * UnsafeUtils.WideCharSize);
         }
 
         private string GetDebuggerDisplay()
