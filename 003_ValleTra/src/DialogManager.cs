@@ -352,7 +352,7 @@ namespace ValleTra
             return res;
         }
 
-        #region dialogop win
+        #region File dialogs
         /// <summary>
         /// Runs synchronously on the calling thread. The Task wrapper only fits the async
         /// interface.
